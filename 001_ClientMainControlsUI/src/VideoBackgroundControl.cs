@@ -97,6 +97,7 @@ public class VideoBackgroundControl : GameControl
             {
                 _logger?.LogWarning("⚠️ Video file not found: {Path}, using fallback", fullPath);
                 LoadFallback();
+                await base.Load();
                 return;
             }
 
@@ -134,6 +135,12 @@ public class VideoBackgroundControl : GameControl
             {
                 // A throw here is logged and swallowed so one bad restart does not stop the rest
                 // of the update; the next frame tries again.
+                // LibVLC ignores Play() on a player whose clip has ended until it is stopped.
+                if (_mediaPlayer.State == VLCState.Ended)
+                {
+                    _mediaPlayer.Stop();
+                }
+
                 _mediaPlayer.Play();
             }
             catch (Exception ex)
