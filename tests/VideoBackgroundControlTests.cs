@@ -78,7 +78,7 @@ public class VideoBackgroundControlTests
     [Fact]
     public async Task ChildControlsFollowBackgroundAndDrawOverIt()
     {
-        using var game = new FrameGame();
+        using var game = new MuGame();
         game.RunOneFrame();
         var child = new Box();
         var background = new VideoBackgroundControl("missing.mp4") { Controls = { child } };
