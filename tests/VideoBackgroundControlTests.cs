@@ -17,6 +17,8 @@ using Xunit;
 namespace Client.Main.Tests;
 
 // One class, so the tests run one at a time: MonoGame runs one game at once.
+// xunit orders them by name: the start test runs first, as Run deletes the GL contexts of games
+// disposed before it, after their display has closed.
 public class VideoBackgroundControlTests
 {
     // The colour of the shipped Content/Background.xnb placeholder.
@@ -56,9 +58,10 @@ public class VideoBackgroundControlTests
     public async Task VideoPlaysAndRestartsWhenClipEnds()
     {
         using var game = new MuGame();
+        game.RunOneFrame();
         using var video = new VideoBackgroundControl();
         await video.Load();
-        Assert.True(SpinWait.SpinUntil(() => video.IsPlaying, 10000));
+        Assert.True(SpinWait.SpinUntil(() => !Render(video).Contains(Color.Black), 10000));
         Assert.True(SpinWait.SpinUntil(() => !video.IsPlaying, 10000));
         video.Update(new GameTime());
         Assert.True(SpinWait.SpinUntil(() => video.IsPlaying, 10000));
@@ -92,6 +95,7 @@ public class VideoBackgroundControlTests
         Assert.Equal(new[] { Color.Black }, Render(background).Distinct());
         background.Dispose();
         Assert.Equal(new[] { "Load", "Update", "Draw", "Dispose" }, child.Calls);
+        Assert.False(game.Content.Load<Texture2D>("Background").IsDisposed);
     }
 
     private static Color[] Render(GameControl control)

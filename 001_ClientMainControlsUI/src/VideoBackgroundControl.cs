@@ -7,6 +7,7 @@ using LibVLCSharp.Shared;
 
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 namespace Client.Main.Controls.UI;
@@ -20,6 +21,8 @@ public class VideoBackgroundControl : GameControl
     private LibVLC _libVLC;
     private MediaPlayer _mediaPlayer;
     private Texture2D _fallbackTexture;
+    private Texture2D _videoTexture;
+    private byte[] _frame;
     
     private readonly string _videoPath;
     private ILogger<VideoBackgroundControl> _logger;
@@ -60,7 +63,13 @@ public class VideoBackgroundControl : GameControl
         }
         else if (_videoInitialized && _mediaPlayer != null && _mediaPlayer.IsPlaying)
         {
-            // Nothing is drawn for the video here; this branch only logs.
+            // The latest decoded frame is stretched to the current viewport, like the fallback.
+            _videoTexture.SetData(_frame);
+            GraphicsManager.Instance?.Sprite.Draw(
+                _videoTexture,
+                new Rectangle(0, 0, MuGame.Instance.GraphicsDevice.Viewport.Width, MuGame.Instance.GraphicsDevice.Viewport.Height),
+                Color.White
+            );
             _logger?.LogDebug("🎥 Video playing");
         }
 
@@ -103,15 +112,22 @@ public class VideoBackgroundControl : GameControl
 
             // Create media player with file path directly
             _mediaPlayer = new MediaPlayer(_libVLC);
-            var media = new Media(_libVLC, fullPath, FromType.FromPath);
+            using var media = new Media(_libVLC, fullPath, FromType.FromPath);
 
             _mediaPlayer.Media = media;
 
+            // LibVLC decodes each frame at the viewport's size into a pinned buffer that Draw copies
+            // to a texture, so the video is shown in the game window.
+            var viewport = MuGame.Instance.GraphicsDevice.Viewport;
+            _frame = GC.AllocateArray<byte>(viewport.Width * viewport.Height * 4, pinned: true);
+            _videoTexture = new Texture2D(MuGame.Instance.GraphicsDevice, viewport.Width, viewport.Height);
+            _mediaPlayer.SetVideoFormat("RGBA", (uint)viewport.Width, (uint)viewport.Height, (uint)viewport.Width * 4);
+            _mediaPlayer.SetVideoCallbacks(LockFrame, null, null);
+
             // Start playback
             _mediaPlayer.Play();
-            // Set right after Play() is called, not when playback is confirmed, so Update keeps
-            // retrying Play() on every frame while IsPlaying stays false, including if the start
-            // fails.
+            // Set right after Play() is called, not when playback is confirmed; Update restarts the
+            // clip when it stops and falls back if it fails.
             _videoInitialized = true;
 
             _logger?.LogInformation("✅ Video initialized successfully: {Path}", fullPath);
@@ -127,8 +143,15 @@ public class VideoBackgroundControl : GameControl
 
     public override void Update(GameTime gameTime)
     {
-        // Monitor video playback
-        if (_videoInitialized && _mediaPlayer != null && !_mediaPlayer.IsPlaying)
+        // Monitor video playback: a clip that fails, or ends with no length, could not be played and
+        // falls back; one that stopped restarts, and one that is still starting is left alone.
+        var state = _mediaPlayer?.State;
+        if (_videoInitialized && (state == VLCState.Error || (state == VLCState.Ended && _mediaPlayer.Length <= 0)))
+        {
+            _videoInitialized = false;
+            LoadFallback();
+        }
+        else if (_videoInitialized && state is VLCState.Ended or VLCState.Stopped)
         {
             _logger?.LogWarning("⚠️ Video stopped, restarting...");
             try
@@ -161,7 +184,9 @@ public class VideoBackgroundControl : GameControl
             _mediaPlayer?.Stop();
             _mediaPlayer?.Dispose();
             _libVLC?.Dispose();
-            _fallbackTexture?.Dispose();
+            _videoTexture?.Dispose();
+            // The fallback texture belongs to the shared content manager, which disposes it.
+            _fallbackTexture = null;
         }
         catch (Exception ex)
         {
@@ -169,6 +194,12 @@ public class VideoBackgroundControl : GameControl
         }
 
         base.Dispose();
+    }
+
+    private IntPtr LockFrame(IntPtr opaque, IntPtr planes)
+    {
+        Marshal.WriteIntPtr(planes, Marshal.UnsafeAddrOfPinnedArrayElement(_frame, 0));
+        return IntPtr.Zero;
     }
 
     /// <summary>
