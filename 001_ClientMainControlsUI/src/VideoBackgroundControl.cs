@@ -23,6 +23,7 @@ public class VideoBackgroundControl : GameControl
     private Texture2D _fallbackTexture;
     private Texture2D _videoTexture;
     private byte[] _frame;
+    private volatile bool _newFrame;
     
     private readonly string _videoPath;
     private ILogger<VideoBackgroundControl> _logger;
@@ -63,8 +64,13 @@ public class VideoBackgroundControl : GameControl
         }
         else if (_videoInitialized && _mediaPlayer != null && _mediaPlayer.IsPlaying)
         {
-            // The latest decoded frame is stretched to the current viewport, like the fallback.
-            _videoTexture.SetData(_frame);
+            // A new frame is uploaded once; the texture is stretched to the viewport like the fallback.
+            if (_newFrame)
+            {
+                _newFrame = false;
+                _videoTexture.SetData(_frame);
+            }
+
             GraphicsManager.Instance?.Sprite.Draw(
                 _videoTexture,
                 new Rectangle(0, 0, MuGame.Instance.GraphicsDevice.Viewport.Width, MuGame.Instance.GraphicsDevice.Viewport.Height),
@@ -122,7 +128,7 @@ public class VideoBackgroundControl : GameControl
             _frame = GC.AllocateArray<byte>(viewport.Width * viewport.Height * 4, pinned: true);
             _videoTexture = new Texture2D(MuGame.Instance.GraphicsDevice, viewport.Width, viewport.Height);
             _mediaPlayer.SetVideoFormat("RGBA", (uint)viewport.Width, (uint)viewport.Height, (uint)viewport.Width * 4);
-            _mediaPlayer.SetVideoCallbacks(LockFrame, null, null);
+            _mediaPlayer.SetVideoCallbacks(LockFrame, null, (_, _) => _newFrame = true);
 
             // Start playback
             _mediaPlayer.Play();
