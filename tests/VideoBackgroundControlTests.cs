@@ -17,8 +17,8 @@ using Xunit;
 namespace Client.Main.Tests;
 
 // One class, so the tests run one at a time: MonoGame runs one game at once.
-// xunit orders them by name: the start test runs first, as Run deletes the GL contexts of games
-// disposed before it, after their display has closed.
+// xunit orders them by a hash of their names: the start test runs first, as Run deletes the GL
+// contexts of games disposed before it, after their display has closed.
 public class VideoBackgroundControlTests
 {
     // The colour of the shipped Content/Background.xnb placeholder.
