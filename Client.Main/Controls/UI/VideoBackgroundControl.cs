@@ -165,7 +165,7 @@ public class VideoBackgroundControl : GameControl
                 // A throw here is logged and swallowed so one bad restart does not stop the rest
                 // of the update; the next frame tries again.
                 // LibVLC ignores Play() on a player whose clip has ended until it is stopped.
-                if (_mediaPlayer.State == VLCState.Ended)
+                if (state == VLCState.Ended)
                 {
                     _mediaPlayer.Stop();
                 }
